@@ -90,11 +90,10 @@ namespace ADODB
         // Reads the whole result at once, so the connection is free for other statements while this is open.
         public void Open(object source, object activeConnection, CursorTypeEnum cursorType, LockTypeEnum lockType, int options)
         {
-            Connection conn = activeConnection as Connection ?? ActiveConnection;
             names.Clear();
             rows.Clear();
             position = 0;
-            using (NpgsqlCommand cmd = conn.Command(source.ToString()))
+            using (NpgsqlCommand cmd = ActiveConnection.Command(source.ToString()))
             using (NpgsqlDataReader reader = cmd.ExecuteReader())
             {
                 for (int i = 0; i < reader.FieldCount; i++)
