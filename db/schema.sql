@@ -12,9 +12,9 @@ CREATE TABLE WShift (I bigint PRIMARY KEY, WDATE bigint, POS bigint);
 
 CREATE TABLE EINVInfo (C text, N text);
 
-CREATE TABLE EINVSign (C text, N text, VAR1 text, VAR2 text, VAR3 text, T integer, pos bigint, PCode text);
+CREATE TABLE EINVSign (C text, N text, VAR1 text, VAR2 text, VAR3 text, T integer, pos bigint);
 
-CREATE TABLE EINVSeri (C text, N text, POS bigint, einvtype integer);
+CREATE TABLE EINVSeri (C text, N text, POS bigint, einvtype integer, TT integer);
 
 CREATE TABLE EINVLog (B bigint, ercode integer, reqdate bigint, remark text, T integer, cc bigint, pos bigint, Op text, SysU bigint, SysD bigint);
 

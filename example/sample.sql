@@ -9,8 +9,8 @@ INSERT INTO MD.Company VALUES (1, 1, 'Công ty Xăng dầu Khu vực II', '15 L�
     (2, 2, 'Tổng công ty Xăng dầu', 'Hà Nội', NULL);
 INSERT INTO POS VALUES (1, 'CH01', 'Cửa hàng xăng dầu số 1', '120 Nguyễn Trãi, Quận 5');
 INSERT INTO WShift VALUES (10, extract(epoch from current_date)::bigint, 1);
-INSERT INTO EINVSign VALUES ('0300555450-999', 'acct', 'YWNwYXNz', 'user', 'dXBhc3M=', NULL, 1, NULL);
-INSERT INTO EINVSeri VALUES ('AA/20E', '01GTKT0/001', 1, 1);
-INSERT INTO TrTab (I, B, D, N, T, ET, Fin, DstID, WaterClass, i2, i13, i14, i15, i16, i17)
-    VALUES (1, 1, extract(epoch from localtimestamp)::bigint, 'HD000001', 'T1', 3, 1, 1, '333001',
+INSERT INTO EINVSign VALUES ('0300555450-999', 'acct', 'YWNwYXNz', 'user', 'dXBhc3M=', NULL, 1);
+INSERT INTO EINVSeri VALUES ('AA/20E', '01GTKT0/001', 1, 1, 1);
+INSERT INTO TrTab (I, B, D, N, T, TT, ET, Fin, DstID, WaterClass, i2, i13, i14, i15, i16, i17)
+    VALUES (1, 1, extract(epoch from localtimestamp)::bigint, 'HD000001', 'T1', 1, 3, 1, 1, '333001',
     extract(epoch from localtimestamp)::bigint, 'Công ty TNHH Vận tải Minh Phát', '0312345678', '5 Hai Bà Trưng, Quận 1', 'Trần Văn Minh', 'minhphat@example.com');

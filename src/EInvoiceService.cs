@@ -185,7 +185,7 @@ namespace BRITENIX.Tools.VNPT
                     {
                         CompName = RS.Fields["N"].Value is DBNull ? "" : RS.Fields["N"].Value +"";
                         CompAddr = RS.Fields["Address"].Value is DBNull ? "" : RS.Fields["Address"].Value.ToString();
-                        CompParent = RS.Fields["N9"].Value is DBNull && RS.Fields["N9"].Value.ToString() == "3" ? "" : RS.Fields["N9"].Value.ToString();
+                        CompParent = RS.Fields["N9"].Value is DBNull || RS.Fields["N9"].Value.ToString() == "3" ? "" : RS.Fields["N9"].Value.ToString();
                     }
                     RS.Close();
                 }
@@ -367,7 +367,7 @@ namespace BRITENIX.Tools.VNPT
                                 double vatAmt = RS.Fields["TVAT"].Value is DBNull ? 0 : double.Parse(RS.Fields["TVAT"].Value.ToString());
                                 double netAmt = RS.Fields["TTIEN"].Value is DBNull ? 0 : double.Parse(RS.Fields["TTIEN"].Value.ToString());
 
-                                Models.EInvoice.VNPT.Product product = new Models.EInvoice.VNPT.Product(pcode, pname, pUnit, qty, price, amt.ToString());
+                                Models.EInvoice.VNPT.Product product = new Models.EInvoice.VNPT.Product(pcode, pname, pUnit, qty, price, amt.ToString().Replace(",", "."));
                                 products.Add(product);
 
                                 totAmt = totAmt + netAmt;
@@ -421,8 +421,8 @@ namespace BRITENIX.Tools.VNPT
                 catch(Exception ex )
                 {
                     
-                    errCode = errCode != 30 ? 31 : errCode;
                     errMsg = errCode == 30 || errCode == 31 ? ex.Message : "Lỗi truy vấn dữ liệu chứng từ EGAS";
+                    errCode = errCode != 30 ? 31 : errCode;
                     sbLog.Append(DateTime.Now.ToString("dd-MM-yyyy hh:mm:ss.fff tt 'GMT'z >> ") +  "Không lấy được dữ liệu từ chứng từ EGAS" + "\r\n" + ex + "\r\n");
                     sqlUpdate = getSqlUpdate(TrTab, batch, RS);
                     mst = getInvKey(TrTab, batch, RS);
@@ -576,7 +576,7 @@ namespace BRITENIX.Tools.VNPT
                             {
                                 sqlUpdate = "Select * From EINVSign Where Coalesce(T,0)=1 And C='" + einvSeri + "'";
                                 RS.Open(sqlUpdate, Type.Missing, ADODB.CursorTypeEnum.adOpenUnspecified, ADODB.LockTypeEnum.adLockUnspecified, -1);
-                                tEInvSeri = !RS.EOF ? RS.Fields["VAR2"].Value is DBNull ? "" : RS.Fields["PCode"].Value.ToString() : "";
+                                tEInvSeri = !RS.EOF ? RS.Fields["VAR2"].Value is DBNull ? "" : RS.Fields["VAR2"].Value.ToString() : "";
                                 sbLog.Append(DateTime.Now.ToString("dd-MM-yyyy hh:mm:ss.fff tt 'GMT'z >> ") + (tEInvSeri == "" ? "Không có dải seri dự phòng" + "\r\n" : "Lấy dải seri dự phòng thành công" + "\r\n"));
                             }
                             catch(Exception ex)
@@ -713,6 +713,8 @@ namespace BRITENIX.Tools.VNPT
             //check xem ho don da tao chua. dua vao cac thong so duoi day su dung du lieu tu cac chung tu
             try
             {
+                if (exception != null)
+                    throw exception;
                 RS.Open("Select I, D, i11, U4 from " + trTab + " Where ET=3 And Coalesce(U4,-1)>=0 And Fin=1 And i14 Is Not Null And B=" + batch, Type.Missing, ADODB.CursorTypeEnum.adOpenUnspecified, ADODB.LockTypeEnum.adLockUnspecified, -1);
                 Int64 id = 0;
                 if (!RS.EOF)
@@ -939,7 +941,7 @@ namespace BRITENIX.Tools.VNPT
             try
             {
                 string logTemp = ercode + "|" + erCode + "|" + logMsg;
-                string sqlUpdate = "Insert Into EINVLog(B, ercode, reqdate, remark, T, cc, pos, Op, SysU, SysD)  Values(" + batch + "," + erCode + "," + BRITENIX.Utilities.VNPT.WebUtils.SQLgetDate() + ",'" + logTemp.Replace("'", "''") + "', 2," + COMPANY + "," + POS + ",'D'," + U + "," + BRITENIX.Utilities.VNPT.WebUtils.SQLgetDate() + ")";
+                string sqlUpdate = "Insert Into EINVLog(B, ercode, reqdate, remark, T, cc, pos, Op, SysU, SysD)  Values(" + batch + "," + erCode + "," + BRITENIX.Utilities.VNPT.WebUtils.SQLgetDate() + ",N'" + logTemp.Replace("'", "''") + "', 2," + COMPANY + "," + POS + ",'D'," + U + "," + BRITENIX.Utilities.VNPT.WebUtils.SQLgetDate() + ")";
                 sbLog.Append(DateTime.Now.ToString("dd-MM-yyyy hh:mm:ss.fff tt 'GMT'z >> ") +  "Chuỗi SQL insert: " + sqlUpdate + "\r\n");
                 bool execFlag = true;
                 string execArg1 = "", execArg2 = "", execOp = "I", execTab = "EINVLog";

@@ -232,7 +232,7 @@ namespace BRITENIX.Tools.VNPT
                     {
                         CompName = !(RS.Fields["N"].Value is DBNull) ? RS.Fields["N"].Value + "" : "";
                         CompAddr = !(RS.Fields["Address"].Value is DBNull) ? RS.Fields["Address"].Value.ToString() : "";
-                        CompParent = (!(RS.Fields["N9"].Value is DBNull) || RS.Fields["N9"].Value.ToString() != "3")
+                        CompParent = (!(RS.Fields["N9"].Value is DBNull) && RS.Fields["N9"].Value.ToString() != "3")
                             ? RS.Fields["N9"].Value.ToString()
                             : "";
 
@@ -508,7 +508,7 @@ namespace BRITENIX.Tools.VNPT
                                 double amountInvInfo = !(RS.Fields["THHOA"].Value is DBNull) ? double.Parse(RS.Fields["THHOA"].Value.ToString()) : 0;
                                 double vatAmountInfo = !(RS.Fields["TVAT"].Value is DBNull) ? double.Parse(RS.Fields["TVAT"].Value.ToString()) : 0;
                                 double totalAmountInfo = !(RS.Fields["TTIEN"].Value is DBNull) ? double.Parse(RS.Fields["TTIEN"].Value.ToString()) : 0;
-                                Product pro = new Product(PRODCODE, PRODNAME, PRODUNIT, PRODQTY, PRODPRICE, amountInvInfo.ToString());
+                                Product pro = new Product(PRODCODE, PRODNAME, PRODUNIT, PRODQTY, PRODPRICE, amountInvInfo.ToString().Replace(",", "."));
                                 products.Add(pro);
                                 amToWord = totalAmountInfo;
                                 amountInv += amountInvInfo;
@@ -559,8 +559,8 @@ namespace BRITENIX.Tools.VNPT
                 }
                 catch (Exception ex)
                 {
-                    errCode = errCode == 30 ? 30 : 31;
                     errString = errCode == 30 || errCode == 31 ? ex.Message : "Lỗi truy vấn dữ liệu chứng từ EGAS";
+                    errCode = errCode == 30 ? 30 : 31;
                     sbLog.Append(DateTime.Now.ToString("dd-MM-yyyy hh:mm:ss.fff tt 'GMT'z") + " >> " + "Không lấy được dữ liệu từ chứng từ EGAS\r\n" + ex + "\r\n");
                     sqlUpdate = getSqlUpdate(TrTab, batch, RS);
                     invKey = getInvKey(TrTab, batch, RS);
@@ -729,7 +729,7 @@ namespace BRITENIX.Tools.VNPT
                                     RS.Open(sqlRs, Missing.Value, CursorTypeEnum.adOpenUnspecified,
                                         LockTypeEnum.adLockUnspecified, -1);
                                     PCode = !RS.EOF
-                                        ? (!(RS.Fields["VAR2"].Value is DBNull) ? RS.Fields["PCode"].Value.ToString() : "")
+                                        ? (!(RS.Fields["VAR2"].Value is DBNull) ? RS.Fields["VAR2"].Value.ToString() : "")
                                         : "";
                                     sbLog.Append(DateTime.Now.ToString("dd-MM-yyyy hh:mm:ss.fff tt 'GMT'z") + " >> " + (PCode == "" ? "Không có dải seri dự phòng\r\n" : "Lấy dải seri dự phòng thành công\r\n"));
                                 }
@@ -917,6 +917,10 @@ namespace BRITENIX.Tools.VNPT
 
             try
             {
+                if (exception != null)
+                {
+                    throw exception;
+                }
                 String sqlString = "Select I, D, i11, U4 from " + trTab + " Where ET=3 And Coalesce(U4,-1)>=0 And Fin=1 And i14 Is Not Null And B=" + batch;
                 RS.Open(sqlString, Missing.Value, CursorTypeEnum.adOpenUnspecified, LockTypeEnum.adLockUnspecified, -1);
                 long id = 0;
@@ -1153,7 +1157,7 @@ namespace BRITENIX.Tools.VNPT
                 String updateLog = errString + "|" + errCode + "|" + retStr;
 
                 String sql = "Insert Into EINVLog(B, ercode, reqdate, remark, T, cc, pos, Op, SysU, SysD) "
-                             + " Values(" + batch + "," + errCode + "," + WebUtils.SQLgetDate() + ",'" + updateLog.Replace("'", "''") + "', 2,"
+                             + " Values(" + batch + "," + errCode + "," + WebUtils.SQLgetDate() + ",N'" + updateLog.Replace("'", "''") + "', 2,"
                              + COMPANY + "," + POS + ",'D'," + U + "," + WebUtils.SQLgetDate() + ")";
                 sbLog.Append(DateTime.Now.ToString("dd-MM-yyyy hh:mm:ss.fff tt 'GMT'z") + " >> " + "Chuỗi SQL insert: " + sql + "\r\n");
                 Boolean isUpNestedTrans = true;
@@ -1302,7 +1306,7 @@ namespace BRITENIX.Tools.VNPT
             try
             {
 
-                string sql = "select pattern from " + TrTab + " TR \t\t\t\t\t\t\t               Left Join (                                                                   Select SN1.N As pattern From EINVSeri SN1                                     Left Join EINVSign EX1 On Coalesce(EX1.T,0)=1 And SN1.C=EX1.C And SN1.N=EX1.N Where SN1.einvtype=1 And SN1.POS= " + POS + "                            )S1 On TR.TT=S1.TT                                                            Where DstID=" + POS + " And TR.B=" + batch + " And ET=3 Order By i11, D  ";
+                string sql = "select pattern from " + TrTab + " TR \t\t\t\t\t\t\t               Left Join (                                                                   Select SN1.N As pattern, SN1.TT From EINVSeri SN1                                     Left Join EINVSign EX1 On Coalesce(EX1.T,0)=1 And SN1.C=EX1.C And SN1.N=EX1.N Where SN1.einvtype=1 And SN1.POS= " + POS + "                            )S1 On TR.TT=S1.TT                                                            Where DstID=" + POS + " And TR.B=" + batch + " And ET=3 Order By i11, D  ";
 
                 RS.Open(sql, Missing.Value, CursorTypeEnum.adOpenUnspecified, LockTypeEnum.adLockUnspecified, -1);
                 if (!RS.EOF)
@@ -1314,6 +1318,9 @@ namespace BRITENIX.Tools.VNPT
                     throw new Exception();
 
                 }
+            }
+            catch
+            {
             }
             finally
             {

@@ -52,12 +52,12 @@ namespace EInvoice.Tests
             {
                 Exec("INSERT INTO POS VALUES ($1, $2, $3, 'Quận 1')", pos, "CH0" + pos, "Cửa hàng số " + pos);
                 Exec("INSERT INTO WShift VALUES ($1, $2, $3)", pos * 10, Today - Today % 86400, pos);
-                Exec("INSERT INTO EINVSeri VALUES ($1, $2, $3, 1)", pos == 9 ? "BA/20E" : "AA/20E", pos == 9 ? SmallPattern : Pattern, pos);
+                Exec("INSERT INTO EINVSeri VALUES ($1, $2, $3, 1, 1)", pos == 9 ? "BA/20E" : "AA/20E", pos == 9 ? SmallPattern : Pattern, pos);
                 if (pos != 8)
-                    Exec("INSERT INTO EINVSign VALUES ('0100109106-999', 'acct', $1, 'user', $2, NULL, $3, NULL)",
+                    Exec("INSERT INTO EINVSign VALUES ('0100109106-999', 'acct', $1, 'user', $2, NULL, $3)",
                         Convert.ToBase64String(Encoding.UTF8.GetBytes("acpass")), Convert.ToBase64String(Encoding.UTF8.GetBytes("upass")), pos);
             }
-            Exec("INSERT INTO EINVSign VALUES ('BA/20E', NULL, NULL, 'x', NULL, 1, NULL, 'BB/20E')");
+            Exec("INSERT INTO EINVSign VALUES ('BA/20E', NULL, NULL, 'BB/20E', NULL, 1, NULL)");
         }
 
         public static int FreePort()
@@ -87,7 +87,7 @@ namespace EInvoice.Tests
         // One document (ET 3, Fin 1, T1) of a batch at a shop
         public void Doc(long id, long batch, int pos, long date, string taxCode = "0312345678", string name = "Nguyễn Văn A", string mail = "a@example.com")
         {
-            Exec("INSERT INTO TrTab (I, B, D, N, T, ET, Fin, DstID, WaterClass, i2, i13, i14, i15, i16, i17) VALUES ($1, $2, $3, $4, 'T1', 3, 1, $5, '333001', $3, $6, $7, '5 Hai Bà Trưng', 'Anh A', $8)",
+            Exec("INSERT INTO TrTab (I, B, D, N, T, TT, ET, Fin, DstID, WaterClass, i2, i13, i14, i15, i16, i17) VALUES ($1, $2, $3, $4, 'T1', 1, 3, 1, $5, '333001', $3, $6, $7, '5 Hai Bà Trưng', 'Anh A', $8)",
                 id, batch, date, "HD" + id, (long)pos, name, taxCode, mail);
         }
 

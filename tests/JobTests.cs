@@ -158,6 +158,11 @@ namespace EInvoice.Tests
             Assert.StartsWith("ERRH|21|", CreateShop(9002, 9));
             Assert.Equal("BB/20E", f.Scalar("Select C From EINVSeri Where POS = 9"));
             Assert.StartsWith("OKH|" + Fixture.SmallPattern + "|BB/20E|1|", CreateShop(9002, 9));
+
+            f.Doc(903, 9003, 9, f.Today);
+            f.Exec("Update EINVSeri Set C = 'BA/20E' Where POS = 9");
+            Assert.StartsWith("<td><font color='red'><b>FAILED: 21</b></font></td>", CreateERP(9003, 9));
+            Assert.Equal("BB/20E", f.Scalar("Select C From EINVSeri Where POS = 9"));
         }
 
         [Fact]
@@ -175,6 +180,11 @@ namespace EInvoice.Tests
 
             Assert.StartsWith("ERR|29|Dữ liệu chữ ký số sai hoặc chưa khai báo chữ ký số cho Cửa hàng số 8|", CreateShop(11001, 8));
             Assert.Equal(29, f.Scalar("Select ercode From EINVLog Where B = 11001"));
+
+            f.Doc(1104, 11004, 8, f.Today);
+            Assert.StartsWith("<td><font color='red'><b>FAILED: 29</b></font></td><td>Dữ liệu chữ ký số sai", CreateERP(11004, 8));
+            Assert.Equal(Fixture.Pattern, f.Scalar("Select i17 From TrTab Where I = 1104"));
+            Assert.StartsWith("<td><font color='red'><b>FAILED: 29</b></font></td>", CreateERP(11998, 8));
         }
 
         [Fact]
