@@ -206,7 +206,7 @@ namespace BRITENIX.Tools.VNPT
                 }
                 finally
                 {
-                    if (RS.State != 0)
+                    if (RS.State != ObjectStateEnum.adStateClosed)
                     {
                         RS.Close();
                     }
@@ -245,7 +245,7 @@ namespace BRITENIX.Tools.VNPT
                 }
                 finally
                 {
-                    if (RS.State != 0)
+                    if (RS.State != ObjectStateEnum.adStateClosed)
                     {
                         RS.Close();
                     }
@@ -568,7 +568,7 @@ namespace BRITENIX.Tools.VNPT
                 }
                 finally
                 {
-                    if (RS.State != 0)
+                    if (RS.State != ObjectStateEnum.adStateClosed)
                     {
                         RS.Close();
                     }
@@ -741,7 +741,7 @@ namespace BRITENIX.Tools.VNPT
                                 }
                                 finally
                                 {
-                                    if (RS.State != 0)
+                                    if (RS.State != ObjectStateEnum.adStateClosed)
                                     {
                                         RS.Close();
                                     }
@@ -819,7 +819,7 @@ namespace BRITENIX.Tools.VNPT
                     }
                     finally
                     {
-                        if (RS.State != 0)
+                        if (RS.State != ObjectStateEnum.adStateClosed)
                         {
                             RS.Close();
                         }
@@ -849,7 +849,7 @@ namespace BRITENIX.Tools.VNPT
                 }
                 finally
                 {
-                    if (RS.State != 0)
+                    if (RS.State != ObjectStateEnum.adStateClosed)
                     {
                         RS.Close();
                     }
@@ -887,7 +887,7 @@ namespace BRITENIX.Tools.VNPT
                 }
                 finally
                 {
-                    if (RS.State != 0)
+                    if (RS.State != ObjectStateEnum.adStateClosed)
                     {
                         RS.Close();
                     }
@@ -895,7 +895,7 @@ namespace BRITENIX.Tools.VNPT
             }
             finally
             {
-                if (RS.State != 0)
+                if (RS.State != ObjectStateEnum.adStateClosed)
                 {
                     RS.Close();
                 }
@@ -1028,7 +1028,7 @@ namespace BRITENIX.Tools.VNPT
             }
             finally
             {
-                if (RS.State != 0)
+                if (RS.State != ObjectStateEnum.adStateClosed)
                 {
                     RS.Close();
                 }
@@ -1218,7 +1218,7 @@ namespace BRITENIX.Tools.VNPT
             }
             finally
             {
-                if (rs.State != 0)
+                if (rs.State != ObjectStateEnum.adStateClosed)
                 {
                     rs.Close();
                 }
@@ -1251,7 +1251,7 @@ namespace BRITENIX.Tools.VNPT
             }
             finally
             {
-                if (RS.State != 0)
+                if (RS.State != ObjectStateEnum.adStateClosed)
                 {
                     RS.Close();
                 }
@@ -1292,7 +1292,7 @@ namespace BRITENIX.Tools.VNPT
             }
             finally
             {
-                if (RS.State != 0)
+                if (RS.State != ObjectStateEnum.adStateClosed)
                 {
                     RS.Close();
                 }
@@ -1324,7 +1324,7 @@ namespace BRITENIX.Tools.VNPT
             }
             finally
             {
-                if (RS.State != 0)
+                if (RS.State != ObjectStateEnum.adStateClosed)
                 {
                     RS.Close();
                 }
@@ -1365,7 +1365,7 @@ namespace BRITENIX.Tools.VNPT
             }
             finally
             {
-                if (rs.State != 0)
+                if (rs.State != ObjectStateEnum.adStateClosed)
                 {
                     rs.Close();
                 }
@@ -1395,7 +1395,7 @@ namespace BRITENIX.Tools.VNPT
             }
             finally
             {
-                if (rs.State != 0)
+                if (rs.State != ObjectStateEnum.adStateClosed)
                 {
                     rs.Close();
                 }
