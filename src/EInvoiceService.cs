@@ -344,7 +344,7 @@ namespace BRITENIX.Tools.VNPT
                             posCode = posC;
 
                             dInvDate = RS.Fields["InvDate"].Value is DBNull ? 0 : Int64.Parse(RS.Fields["InvDate"].Value.ToString());
-                            mst = RS.Fields["InvKey"].Value is DBNull ? "" : BRITENIX.Utilities.VNPT.WebUtils.EINVEncode(Int64.Parse(RS.Fields["InvKey"].Value.ToString()), (Int64)dInvDate, COMPANY);
+                            mst = RS.Fields["InvKey"].Value is DBNull ? "" : BRITENIX.Utilities.VNPT.WebUtils.EINVEncode(Int64.Parse(RS.Fields["InvKey"].Value.ToString()), dInvDate, COMPANY);
                             einvPattern = RS.Fields["INVMaster"].Value is DBNull ? "" : RS.Fields["INVMaster"].Value.ToString();
                             einvSeri = RS.Fields["Seri"].Value is DBNull ? "" : RS.Fields["Seri"].Value.ToString();
                             einvExSeri = RS.Fields["SeriOp"].Value is DBNull ? "" : RS.Fields["SeriOp"].Value.ToString();
@@ -969,7 +969,7 @@ namespace BRITENIX.Tools.VNPT
                 if (!RS.EOF)
                 {
                     dInvDate = RS.Fields["INVDATE"].Value is DBNull ? 0 : Int64.Parse(RS.Fields["INVDATE"].Value.ToString());
-                    mst =RS.Fields["INVKEY"].Value is DBNull ? "" : BRITENIX.Utilities.VNPT.WebUtils.EINVEncode(Int64.Parse(RS.Fields["INVKEY"].Value.ToString()), (Int64)dInvDate, COMPANY);
+                    mst =RS.Fields["INVKEY"].Value is DBNull ? "" : BRITENIX.Utilities.VNPT.WebUtils.EINVEncode(Int64.Parse(RS.Fields["INVKEY"].Value.ToString()), dInvDate, COMPANY);
                 }
                 else
                     throw new Exception();

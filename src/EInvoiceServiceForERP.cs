@@ -410,9 +410,8 @@ namespace BRITENIX.Tools.VNPT
             string DocDate = "";
             string INVType = "";
             long eInvichunho;
-            DateTime now = DateTime.Now;
 
-            sbLog.Append(now.ToString("dd-MM-yyyy hh:mm:ss.fff tt 'GMT'z") + " >> " + "***----------Tạo HDDT----------***\r\n");
+            sbLog.Append(DateTime.Now.ToString("dd-MM-yyyy hh:mm:ss.fff tt 'GMT'z") + " >> " + "***----------Tạo HDDT----------***\r\n");
 
             xmlCreate createXml = null;
             string PRODCODE = "";
