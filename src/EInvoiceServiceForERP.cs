@@ -409,7 +409,7 @@ namespace BRITENIX.Tools.VNPT
             string CompanyIc = "";
             string DocDate = "";
             string INVType = "";
-            long eInvichunho;
+            long dInvDate;
 
             sbLog.Append(DateTime.Now.ToString("dd-MM-yyyy hh:mm:ss.fff tt 'GMT'z") + " >> " + "***----------Tạo HDDT----------***\r\n");
 
@@ -482,8 +482,8 @@ namespace BRITENIX.Tools.VNPT
                             INVType = !(RS.Fields["INVType"].Value is DBNull) ? RS.Fields["INVType"].Value.ToString() : "";
                             email = !(RS.Fields["email"].Value is DBNull) ? RS.Fields["email"].Value.ToString() : "";
                             PosCode = posC;
-                            eInvichunho = !(RS.Fields["InvDate"].Value is DBNull) ? long.Parse(RS.Fields["InvDate"].Value.ToString()) : 0;
-                            invKey = !(RS.Fields["InvKey"].Value is DBNull) ? WebUtils.EINVEncode(long.Parse(RS.Fields["InvKey"].Value.ToString()), eInvichunho, COMPANY) : "";
+                            dInvDate = !(RS.Fields["InvDate"].Value is DBNull) ? long.Parse(RS.Fields["InvDate"].Value.ToString()) : 0;
+                            invKey = !(RS.Fields["InvKey"].Value is DBNull) ? WebUtils.EINVEncode(long.Parse(RS.Fields["InvKey"].Value.ToString()), dInvDate, COMPANY) : "";
                             einvPattern = !(RS.Fields["INVMaster"].Value is DBNull) ? RS.Fields["INVMaster"].Value.ToString() : "";
                             einvSeri = !(RS.Fields["Seri"].Value is DBNull) ? RS.Fields["Seri"].Value.ToString() : "";
                             einvExSeri = !(RS.Fields["SeriOp"].Value is DBNull) ? RS.Fields["SeriOp"].Value.ToString() : "";
@@ -926,8 +926,8 @@ namespace BRITENIX.Tools.VNPT
                 if (!RS.EOF)
                 {
                     id = !(RS.Fields["I"].Value is DBNull) ? long.Parse(RS.Fields["I"].Value.ToString()) : 0;
-                    long eInvICHUNHO = !(RS.Fields["D"].Value is DBNull) ? long.Parse(RS.Fields["D"].Value.ToString()) : 0;
-                    invKey = WebUtils.EINVEncode(id, eInvICHUNHO, COMPANY);
+                    long ayDate = !(RS.Fields["D"].Value is DBNull) ? long.Parse(RS.Fields["D"].Value.ToString()) : 0;
+                    invKey = WebUtils.EINVEncode(id, ayDate, COMPANY);
                     trID = id;
                 }
                 else
