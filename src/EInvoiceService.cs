@@ -233,7 +233,7 @@ namespace BRITENIX.Tools.VNPT
             catch (Exception ex)
             {
                 int erSave = 1, exSaveLog = 1;
-                string mst = getInvKey(TrTab, batch, RS);
+                string invKey = getInvKey(TrTab, batch, RS);
                 string sqlUpdate = getSqlUpdate(TrTab, batch, RS);
 
                 sbLog.Append(DateTime.Now.ToString("dd-MM-yyyy hh:mm:ss.fff tt 'GMT'z >> ") + "Lỗi trong khi lấy thông số cấu hình E-Invoice ");
@@ -267,7 +267,7 @@ namespace BRITENIX.Tools.VNPT
                     exSaveLog = 0;
                     sbLog.Append("(Chưa ghi log vào EIvnLog)\r\n" + ex + "\r\n");
                 }
-                res = "ERR|29|" +ex.Message + "|" + mst + "|" + erSave + "|" + exSaveLog;
+                res = "ERR|29|" +ex.Message + "|" + invKey + "|" + erSave + "|" + exSaveLog;
             }
             return res;
         }
@@ -277,7 +277,7 @@ namespace BRITENIX.Tools.VNPT
         {
             sbLog.Append(DateTime.Now.ToString("dd-MM-yyyy hh:mm:ss.fff tt 'GMT'z >> ") + "***----------Tạo HDDT----------***" + "\r\n");
 
-            string ret = "", errMsg = "", invoiceCreated = "", sqlUpdate = "", mst = "", invG = "", ID="";
+            string ret = "", errMsg = "", invoiceCreated = "", sqlUpdate = "", invKey = "", invG = "", ID="";
             Models.EInvoice.VNPT.xmlCreate xmlCreateInv = null;
             int errCode = -1;
 
@@ -344,7 +344,7 @@ namespace BRITENIX.Tools.VNPT
                             posCode = posC;
 
                             dInvDate = RS.Fields["InvDate"].Value is DBNull ? 0 : Int64.Parse(RS.Fields["InvDate"].Value.ToString());
-                            mst = RS.Fields["InvKey"].Value is DBNull ? "" : BRITENIX.Utilities.VNPT.WebUtils.EINVEncode(Int64.Parse(RS.Fields["InvKey"].Value.ToString()), dInvDate, COMPANY);
+                            invKey = RS.Fields["InvKey"].Value is DBNull ? "" : BRITENIX.Utilities.VNPT.WebUtils.EINVEncode(Int64.Parse(RS.Fields["InvKey"].Value.ToString()), dInvDate, COMPANY);
                             einvPattern = RS.Fields["INVMaster"].Value is DBNull ? "" : RS.Fields["INVMaster"].Value.ToString();
                             einvSeri = RS.Fields["Seri"].Value is DBNull ? "" : RS.Fields["Seri"].Value.ToString();
                             einvExSeri = RS.Fields["SeriOp"].Value is DBNull ? "" : RS.Fields["SeriOp"].Value.ToString();
@@ -352,7 +352,7 @@ namespace BRITENIX.Tools.VNPT
                             ID = RS.Fields["N"].Value is DBNull ? "" : RS.Fields["N"].Value.ToString();
                             sbLog.Append(DateTime.Now.ToString("dd-MM-yyyy hh:mm:ss.fff tt 'GMT'z >> ") + "Lấy xong thông tin chung từ chứng từ EGAS" + "\r\n");
 
-                            double totAmt=0, totVatAmt=0, totVatAmt10 = 0;
+                            double totAmt=0, totPreTaxAmt=0, totVatAmt = 0;
 
                             //Lay thong tin hang hoa
                             while (!RS.EOF && (batch == RS.Fields["B"].Value.ToString() ))
@@ -371,13 +371,13 @@ namespace BRITENIX.Tools.VNPT
                                 products.Add(product);
 
                                 totAmt = totAmt + netAmt;
-                                totVatAmt = totVatAmt + amt;
-                                totVatAmt10 = totVatAmt10 + vatAmt;
+                                totPreTaxAmt = totPreTaxAmt + amt;
+                                totVatAmt = totVatAmt + vatAmt;
                                 
                                 RS.MoveNext();
                             }
-                            totalPreTaxAmt = totVatAmt.ToString().Replace(",", ".");
-                            totalVatAmt = totVatAmt10.ToString().Replace(",", ".");
+                            totalPreTaxAmt = totPreTaxAmt.ToString().Replace(",", ".");
+                            totalVatAmt = totVatAmt.ToString().Replace(",", ".");
                             totalAmtWithTax = totAmt.ToString().Replace(",", ".");
                             totalAmtWithTaxInWords = BRITENIX.Utilities.VNPT.WebUtils.numberToWord(totalAmtWithTax);
 
@@ -425,7 +425,7 @@ namespace BRITENIX.Tools.VNPT
                     errCode = errCode != 30 ? 31 : errCode;
                     sbLog.Append(DateTime.Now.ToString("dd-MM-yyyy hh:mm:ss.fff tt 'GMT'z >> ") +  "Không lấy được dữ liệu từ chứng từ EGAS" + "\r\n" + ex + "\r\n");
                     sqlUpdate = getSqlUpdate(TrTab, batch, RS);
-                    mst = getInvKey(TrTab, batch, RS);
+                    invKey = getInvKey(TrTab, batch, RS);
 
                     goto ketthuc;
                 }
@@ -465,7 +465,7 @@ namespace BRITENIX.Tools.VNPT
                 try
                 {
                     Models.EInvoice.VNPT.Invoice invoice = new Models.EInvoice.VNPT.Invoice(cusCode, buyer, cusName, cusAddr, cusPhone, cusTaxCode, paymentMethod, products, totalPreTaxAmt, vatPerc, totalVatAmt, totalAmtWithTax, totalAmtWithTaxInWords, remarks, invDate, templateCode, sellerLegalName, sellerAddressLine, sellerPhoneNumber, invoiceNo, sellerTaxCode, ifiDate, invoiceType, shiftW, email, posCode, totalPreTaxAmt_1, totalVatAmt0, totalPreTaxAmt0, totalPreTaxAmt5, totalVatAmt5, totalPreTaxAmt10, totalVatAmt10);
-                    Models.EInvoice.VNPT.Invs invs = new Models.EInvoice.VNPT.Invs(mst, invoice);
+                    Models.EInvoice.VNPT.Invs invs = new Models.EInvoice.VNPT.Invs(invKey, invoice);
                     xmlCreateInv = new Models.EInvoice.VNPT.xmlCreate(acctN, acctP, invs, usrN, usrP, einvPattern, einvSeri, "0");
                     sbLog.Append(DateTime.Now.ToString("dd-MM-yyyy hh:mm:ss.fff tt 'GMT'z >> ") + "Tạo xml thành công\r\n");
                 }
@@ -513,10 +513,10 @@ namespace BRITENIX.Tools.VNPT
                         string ifiDatetime = s3[2];
                         string ifiAyDate = BRITENIX.Utilities.VNPT.WebUtils.VNPTDate2AyDate(ref ifiDatetime);
                         Int64 ifiDate2 = BOSL.localsetting.DateParse(ref ifiAyDate);
-                        string nID = s2[1];
+                        string serial = s2[1];
                         string seinvoiceNo = BRITENIX.Utilities.VNPT.WebUtils.EInvNumber(s3[1], einvLength);
                         sqlUpdate =
-                            "Update " + TrTab + " Set U4=0, i11=N'" + nID.Replace("'", "''") + "', i12=N'" + seinvoiceNo.Replace("'", "''") + "', i5=" + ifiDate2 +
+                            "Update " + TrTab + " Set U4=0, i11=N'" + serial.Replace("'", "''") + "', i12=N'" + seinvoiceNo.Replace("'", "''") + "', i5=" + ifiDate2 +
                             " Where I In (" + invG + ")";
                         ret = "OKH|" + einvPattern + "|" + s2[1] + "|" + seinvoiceNo;
                         errCode =999;
@@ -703,8 +703,8 @@ namespace BRITENIX.Tools.VNPT
 
             soat:
             sbLog.Append(DateTime.Now.ToString("dd-MM-yyyy hh:mm:ss.fff tt 'GMT'z >> ") + "Soát lại - ErrCode:" + errCode + ", ErrMsg:" + errMsg + "  \r\n");
-            sbLog.Append(DateTime.Now.ToString("dd-MM-yyyy hh:mm:ss.fff tt 'GMT'z >> ") + "Chuỗi trả về từ tạo HDDT: " + ret + "|" + errCode + "|" + errMsg + "|" + mst + "|" + erSave + "|" + exSaveLog + "  \r\n");
-            return ret + "|" + errCode + "|" + errMsg + "|" + mst + "|" + erSave + "|" + exSaveLog;
+            sbLog.Append(DateTime.Now.ToString("dd-MM-yyyy hh:mm:ss.fff tt 'GMT'z >> ") + "Chuỗi trả về từ tạo HDDT: " + ret + "|" + errCode + "|" + errMsg + "|" + invKey + "|" + erSave + "|" + exSaveLog + "  \r\n");
+            return ret + "|" + errCode + "|" + errMsg + "|" + invKey + "|" + erSave + "|" + exSaveLog;
         }
 
         public string checkEinv(string batch, string trTab, ref Int64 trID, ref string invKey, StringBuilder sbLog)
@@ -756,7 +756,7 @@ namespace BRITENIX.Tools.VNPT
                         //string de lay gia tri
                         string tokenS = "serial", tokenN = "invNum";
                         //get gia tri
-                        string epattern = BRITENIX.Utilities.VNPT.WebUtils.ExtractToken(ref s, ref tokenS);
+                        string eserial = BRITENIX.Utilities.VNPT.WebUtils.ExtractToken(ref s, ref tokenS);
                         string einoNum = BRITENIX.Utilities.VNPT.WebUtils.ExtractToken(ref s, ref tokenN);
 
                         if (einoNum != "")
@@ -778,10 +778,10 @@ namespace BRITENIX.Tools.VNPT
                             {
                                 case 1:
                                     sbLog.Append(DateTime.Now.ToString("dd-MM-yyyy hh:mm:ss.fff tt 'GMT'z >> ") + "Hóa đơn đang hiện hành." + "\r\n");
-                                    return "1|" + epattern + "|" + einoNum + "|" + einoDate + "||Hóa đơn đang hiện hành.";
+                                    return "1|" + eserial + "|" + einoNum + "|" + einoDate + "||Hóa đơn đang hiện hành.";
                                 case 5:
                                     sbLog.Append(DateTime.Now.ToString("dd-MM-yyyy hh:mm:ss.fff tt 'GMT'z >> ") + "Hóa đơn đã hủy." + "\r\n");
-                                    return "5|" + epattern + "|" + einoNum + "|" + einoDate + "|" + ecancelDate3 + "|Hóa đơn đã hủy.";
+                                    return "5|" + eserial + "|" + einoNum + "|" + einoDate + "|" + ecancelDate3 + "|Hóa đơn đã hủy.";
                             }
                         }
                         else
@@ -842,7 +842,7 @@ namespace BRITENIX.Tools.VNPT
                 {
                     case 1:
                         {
-                            string pattern = retArr[1], soHD = retArr[2], ngaytao = retArr[3];
+                            string serial = retArr[1], soHD = retArr[2], ngaytao = retArr[3];
                             Models.EInvoice.VNPT.xmlCancel xCancel = new Models.EInvoice.VNPT.xmlCancel(acctN, acctP, invKey, usrN, usrP, noteHuy);
                             string wsParams = xCancel.getCancelParams();
 
@@ -872,7 +872,7 @@ namespace BRITENIX.Tools.VNPT
                                     string husd2 = BRITENIX.Utilities.VNPT.WebUtils.VNPTDate2AyDate(ref husd);
                                     long husd3 = BRITENIX.Utilities.VNPT.WebUtils.DateParse(ref husd2);
 
-                                    updString = "u4=0, i11='" + pattern.Replace("'", "''") + "', i12='" + soHD.Replace("'", "''") + "', i5=" + Int64.Parse(ngaytao) + ", i6=" + husd3;
+                                    updString = "u4=0, i11='" + serial.Replace("'", "''") + "', i12='" + soHD.Replace("'", "''") + "', i5=" + Int64.Parse(ngaytao) + ", i6=" + husd3;
                                     logMsg = "Hủy hóa đơn điện tử thành công.";
                                     ercode = "OK";
                                 }
@@ -900,8 +900,8 @@ namespace BRITENIX.Tools.VNPT
                     case 5:
                         {
                             logMsg = "Hóa đơn điện tử đã hủy.";
-                            string pattern = retArr[1], soHD = retArr[2], ngaytao = retArr[3], husd = retArr[4];
-                            updString = "u4=0, i11='" + pattern.Replace("'", "''") + "', i12='" + soHD.Replace("'", "''") + "', i5=" + Int64.Parse(ngaytao) + ", i6=" + Int64.Parse(husd);
+                            string serial = retArr[1], soHD = retArr[2], ngaytao = retArr[3], husd = retArr[4];
+                            updString = "u4=0, i11='" + serial.Replace("'", "''") + "', i12='" + soHD.Replace("'", "''") + "', i5=" + Int64.Parse(ngaytao) + ", i6=" + Int64.Parse(husd);
                             ercode = "OK";
                             break;
                         }
@@ -960,7 +960,7 @@ namespace BRITENIX.Tools.VNPT
 
         string getInvKey(string TrTab, string batch, ADODB.Recordset RS)
         {
-            string mst = "";
+            string invKey = "";
             Int64 dInvDate = 0;
             try
             {
@@ -969,7 +969,7 @@ namespace BRITENIX.Tools.VNPT
                 if (!RS.EOF)
                 {
                     dInvDate = RS.Fields["INVDATE"].Value is DBNull ? 0 : Int64.Parse(RS.Fields["INVDATE"].Value.ToString());
-                    mst =RS.Fields["INVKEY"].Value is DBNull ? "" : BRITENIX.Utilities.VNPT.WebUtils.EINVEncode(Int64.Parse(RS.Fields["INVKEY"].Value.ToString()), dInvDate, COMPANY);
+                    invKey =RS.Fields["INVKEY"].Value is DBNull ? "" : BRITENIX.Utilities.VNPT.WebUtils.EINVEncode(Int64.Parse(RS.Fields["INVKEY"].Value.ToString()), dInvDate, COMPANY);
                 }
                 else
                     throw new Exception();
@@ -980,7 +980,7 @@ namespace BRITENIX.Tools.VNPT
                 if (RS.State != ADODB.ObjectStateEnum.adStateClosed)
                     RS.Close();
             }
-            return mst;
+            return invKey;
         }
 
         string getSqlUpdate(string TrTab, string batch, ADODB.Recordset RS)
