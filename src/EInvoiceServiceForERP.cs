@@ -347,18 +347,18 @@ namespace BRITENIX.Tools.VNPT
             string[] returnVal = log.Split('|');
             if (returnVal[0] == "OKH")
             {
-                string ifBi = returnVal[1];
-                string PAT = returnVal[2];
-                string ITRN = returnVal[3];
-                string CUST_NO = returnVal[4];
-                string AMOUNT = returnVal[5];
+                string PATTERN = returnVal[1];
+                string SERIAL = returnVal[2];
+                string INV_NO = returnVal[3];
+                string ERR_CODE = returnVal[4];
+                string ERR_MSG = returnVal[5];
                 string INVKEY = returnVal[6];
                 int reUpRs = int.Parse(returnVal[7]);
                 int reUpLog = int.Parse(returnVal[8]);
                 log = "<td><font color='green'><b>Success</b></font></td>";
-                log += "<td>" + ifBi + "</td>";
-                log += "<td>" + PAT + "</td>";
-                log += "<td>" + ITRN + "</td>";
+                log += "<td>" + PATTERN + "</td>";
+                log += "<td>" + SERIAL + "</td>";
+                log += "<td>" + INV_NO + "</td>";
                 log += "<td>" + INVKEY + "</td>";
 
             }
@@ -422,7 +422,7 @@ namespace BRITENIX.Tools.VNPT
             double amountInv = 0;
             String email = "";
             String AmountToWords = "";
-            String AmountToWordNum = "";
+            String amountNoVat = "";
             String vatAmount0 = "";
             String amount0 = "";
             String amount5 = "";
@@ -522,7 +522,7 @@ namespace BRITENIX.Tools.VNPT
                             AmountToWords = WebUtils.numberToWord(amountInvStr);
                             if (vatValTemp == -1)
                             {
-                                AmountToWordNum = totalAmountInvStr;
+                                amountNoVat = totalAmountInvStr;
                             }
                             else if (vatValTemp == 0)
                             {
@@ -604,7 +604,7 @@ namespace BRITENIX.Tools.VNPT
                             WSHIFT,//MDV
                             email,//MAIL
                             PosCode,//MA SHOP
-                            AmountToWordNum,
+                            amountNoVat,
                             vatAmount0,
                             amount0,
                             amount5,
@@ -655,21 +655,21 @@ namespace BRITENIX.Tools.VNPT
                     if (retVal != "")
                     {
                         string[] retArray = retVal.Split(':');
-                        int invoiceType = 3;
+                        int u4 = 3;
                         if (retArray[0].Equals("OK"))
                         {
-                            string[] retSerial = retArray[1].Split('-');
-                            string[] retFKey = retSerial[0].Split(';');
-                            string[] retInvInfo = retSerial[1].Split('_');
+                            string[] retParts = retArray[1].Split('-');
+                            string[] retPatternSerial = retParts[0].Split(';');
+                            string[] retInvInfo = retParts[1].Split('_');
                             string publishDate = retInvInfo[2];
                             string convertStr = WebUtils.VNPTDate2AyDate(ref publishDate);
                             long convert = WebUtils.DateParse(ref convertStr);
-                            string e_invkey = retFKey[1];
+                            string serial = retPatternSerial[1];
                             string eInvNo = WebUtils.EInvNumber(retInvInfo[1], einvLength);
-                            string template = retInvInfo[0];
-                            string FKey = retFKey[0];
-                            sqlUpdate = "Update " + TrTab + " Set U4=0, i11=N'" + e_invkey + "', i12=N'" + eInvNo + "', i5=" + convert + ", i17=N'" + FKey + "', i19=N'" + template + "' Where I In (" + invId + ")";
-                            tagIntRet = "OKH|" + einvPattern + "|" + retFKey[1] + "|" + eInvNo;
+                            string retInvKey = retInvInfo[0];
+                            string pattern = retPatternSerial[0];
+                            sqlUpdate = "Update " + TrTab + " Set U4=0, i11=N'" + serial + "', i12=N'" + eInvNo + "', i5=" + convert + ", i17=N'" + pattern + "', i19=N'" + retInvKey + "' Where I In (" + invId + ")";
+                            tagIntRet = "OKH|" + einvPattern + "|" + retPatternSerial[1] + "|" + eInvNo;
                             errCode = 999;
                             errString = "";
                             sbLog.Append(DateTime.Now.ToString("dd-MM-yyyy hh:mm:ss.fff tt 'GMT'z") + " >> " + "Xử lý dữ liệu khi tạo thành công. Tạo xong câu lệnh update\r\n");
@@ -712,14 +712,14 @@ namespace BRITENIX.Tools.VNPT
                                     break;
                                 case 22:
                                     errString = "Lỗi ngày giao dịch lớn hơn ngày ký số hoá đơn.";
-                                    invoiceType = 22;
+                                    u4 = 22;
                                     break;
                             }
 
                             if (errCode == 21)
                             {
                                 sbLog.Append(DateTime.Now.ToString("dd-MM-yyyy hh:mm:ss.fff tt 'GMT'z") + " >> " + "Dải seri hết. Xử lý chuyển dải\r\n");
-                                String PCode = "";
+                                String tEInvSeri = "";
                                 try
                                 {
                                     sqlRs =
@@ -727,10 +727,10 @@ namespace BRITENIX.Tools.VNPT
                                         einvSeri + "'";
                                     RS.Open(sqlRs, Missing.Value, CursorTypeEnum.adOpenUnspecified,
                                         LockTypeEnum.adLockUnspecified, -1);
-                                    PCode = !RS.EOF
+                                    tEInvSeri = !RS.EOF
                                         ? (!(RS.Fields["VAR2"].Value is DBNull) ? RS.Fields["VAR2"].Value.ToString() : "")
                                         : "";
-                                    sbLog.Append(DateTime.Now.ToString("dd-MM-yyyy hh:mm:ss.fff tt 'GMT'z") + " >> " + (PCode == "" ? "Không có dải seri dự phòng\r\n" : "Lấy dải seri dự phòng thành công\r\n"));
+                                    sbLog.Append(DateTime.Now.ToString("dd-MM-yyyy hh:mm:ss.fff tt 'GMT'z") + " >> " + (tEInvSeri == "" ? "Không có dải seri dự phòng\r\n" : "Lấy dải seri dự phòng thành công\r\n"));
                                 }
                                 catch (Exception e)
                                 {
@@ -748,9 +748,9 @@ namespace BRITENIX.Tools.VNPT
 
                                 if (errCode != 35)
                                 {
-                                    if (PCode != "")
+                                    if (tEInvSeri != "")
                                     {
-                                        String upResult = "Update EINVSeri Set C='" + PCode +
+                                        String seriUpdate = "Update EINVSeri Set C='" + tEInvSeri +
                                                           "' Where C='" + einvSeri + "' And N='"
                                                           + einvPattern + "' And POS=" + POS;
                                         Boolean isUpNestedTrans = true;
@@ -761,7 +761,7 @@ namespace BRITENIX.Tools.VNPT
                                         long TrID = -1;
                                         try
                                         {
-                                            WebUtils.SQLExec(ref RS, ref upResult, ref isUpNestedTrans, ref ref_fkey, ref output,
+                                            WebUtils.SQLExec(ref RS, ref seriUpdate, ref isUpNestedTrans, ref ref_fkey, ref output,
                                                 ref seriTab, ref TrID, ref OP);
                                             sbLog.Append(DateTime.Now.ToString("dd-MM-yyyy hh:mm:ss.fff tt 'GMT'z") + " >> " + "Chuyển dải dự phòng thành công\r\n");
                                         }
@@ -781,7 +781,7 @@ namespace BRITENIX.Tools.VNPT
                                 }
 
                             }
-                            sqlUpdate = "Update " + TrTab + " Set U4=" + invoiceType + ",i11='EINVERROR',i12='" + cashierSysID + "', i17 =N'" + einvPattern + "', i19=N'" + invKey + "' Where I In (" + invId + ")";
+                            sqlUpdate = "Update " + TrTab + " Set U4=" + u4 + ",i11='EINVERROR',i12='" + cashierSysID + "', i17 =N'" + einvPattern + "', i19=N'" + invKey + "' Where I In (" + invId + ")";
                         }
                     }
                     else
@@ -1082,9 +1082,9 @@ namespace BRITENIX.Tools.VNPT
                         {
                             String cancelDate = retVal.Split(':')[1];
                             string convert = WebUtils.VNPTDate2AyDate(ref cancelDate);
-                            long cancelDateStr = WebUtils.DateParse(ref convert);
+                            long cancelDateL = WebUtils.DateParse(ref convert);
                             updateString = "u4=0, i11='" + serial + "', i12='" + invNum + "', i5=" + pubDate
-                                           + ", i6=" + cancelDateStr;
+                                           + ", i6=" + cancelDateL;
                             retStr = "Hủy hóa đơn điện tử thành công.";
                             errString = "OK";
                         }
@@ -1108,10 +1108,10 @@ namespace BRITENIX.Tools.VNPT
                     retStr = "Hóa đơn điện tử đã hủy.";
                     String upserial = cancelArray[1];
                     String upnum = cancelArray[2];
-                    String updateC = cancelArray[3];
-                    String syC = cancelArray[4];
-                    updateString = "u4=0, i11='" + upserial + "', i12='" + upnum + "', i5=" + updateC + ", i6="
-                                   + syC + "";
+                    String upPubDate = cancelArray[3];
+                    String upCancelDate = cancelArray[4];
+                    updateString = "u4=0, i11='" + upserial + "', i12='" + upnum + "', i5=" + upPubDate + ", i6="
+                                   + upCancelDate + "";
                     errString = "OK";
                     break;
                 case 2:
@@ -1261,7 +1261,7 @@ namespace BRITENIX.Tools.VNPT
         {
             string sqlUpdate = "";
             String I = "";
-            String ifBi = "";
+            String cashierSysID = "";
             string invkey = getInvKey(TrTab, batch, RS);
             string pattern = getEinvPattern(TrTab, batch, RS);
             try
@@ -1272,13 +1272,13 @@ namespace BRITENIX.Tools.VNPT
                 RS.Open(sql, Missing.Value, CursorTypeEnum.adOpenUnspecified, LockTypeEnum.adLockUnspecified, -1);
                 if (!RS.EOF)
                 {
-                    ifBi = !(RS.Fields["N"].Value is DBNull) ? RS.Fields["N"].Value.ToString() : "";
+                    cashierSysID = !(RS.Fields["N"].Value is DBNull) ? RS.Fields["N"].Value.ToString() : "";
                     if (!(RS.Fields["INVDATE"].Value is DBNull))
                     {
                         long invDate = long.Parse(RS.Fields["INVDATE"].Value.ToString());
                     }
                     I = !(RS.Fields["I"].Value is DBNull) ? RS.Fields["I"].Value.ToString() : "";
-                    sqlUpdate = "Update " + TrTab + " Set U4=3, i11=N'EINVERROR', i12=N'" + ifBi + "', i17 =N'" + pattern + "', i19=N'" + invkey + "' Where I In (" + I + ")";
+                    sqlUpdate = "Update " + TrTab + " Set U4=3, i11=N'EINVERROR', i12=N'" + cashierSysID + "', i17 =N'" + pattern + "', i19=N'" + invkey + "' Where I In (" + I + ")";
                 }
                 else
                 {
